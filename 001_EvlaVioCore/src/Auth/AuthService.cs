@@ -26,7 +26,7 @@ public sealed class AuthService
     /// Authenticate and derive the MEK-based VaultKey.
     /// Caller is responsible for loading/storing the vault blob and calling Dispose on the key.
     /// </summary>
-    public async Task<VaultKey?> UnlockAsync(byte[] argon2Salt, CancellationToken ct = default)
+    public async Task<VaultKey?> UnlockAsync(byte[] argon2Salt, string? encryptedMek = null, CancellationToken ct = default)
     {
         // The provider returns Cancelled or Error as a non-success result; those give null here
         // with no event raised.
@@ -35,7 +35,8 @@ public sealed class AuthService
 
         // Argon2id is run on the thread pool so the caller's thread is not blocked; the password
         // bytes are zeroed inside VaultKey.
-        var key = await BuildKeyAsync(result.KeyBytes, argon2Salt);
+        // A wrong password makes the MEK unwrap throw CryptographicException to the caller.
+        var key = await BuildKeyAsync(result.KeyBytes, argon2Salt, encryptedMek);
         // Handlers get the same VaultKey the caller owns; after Lock disposes it, their accessors
         // throw.
         VaultUnlocked?.Invoke(this, key);
@@ -49,6 +50,6 @@ public sealed class AuthService
         VaultLocked?.Invoke(this, EventArgs.Empty);
     }
 
-    private static Task<VaultKey> BuildKeyAsync(byte[] passwordBytes, byte[] argon2Salt) =>
-        Task.Run(() => new VaultKey(passwordBytes, argon2Salt));
+    private static Task<VaultKey> BuildKeyAsync(byte[] passwordBytes, byte[] argon2Salt, string? encryptedMek) =>
+        Task.Run(() => new VaultKey(passwordBytes, argon2Salt, encryptedMek));
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using EvlaVio.Core.Models;
@@ -99,9 +100,10 @@ public sealed class SecureExportService
         IProgress<(int, string)>? progress = null,
         CancellationToken ct = default)
     {
-        // Dashes are removed so both the grouped and the plain hex forms are accepted. Non-hex
-        // characters make FromHexString throw FormatException.
-        var hexStr = keyString.Replace("-", "").Trim();
+        // Dashes and white space (a key pasted across lines) are removed, so both the grouped and
+        // the plain hex forms are accepted. Non-hex characters make FromHexString throw
+        // FormatException.
+        var hexStr = Regex.Replace(keyString, @"[\s\-]", "");
         if (hexStr.Length != 64)
             throw new ArgumentException("Invalid key — expected 64 hex chars.");
         var key = Convert.FromHexString(hexStr);
@@ -142,6 +144,10 @@ public sealed class SecureExportService
 
         // Extract ZIP from memory — no temp .zip on disk
         Directory.CreateDirectory(destDir);
+        var destRoot = Path.GetFullPath(destDir);
+        // A destination given with a trailing separator already ends in one; the separator keeps
+        // a sibling folder such as "out2" from passing the prefix test for "out".
+        if (!Path.EndsInDirectorySeparator(destRoot)) destRoot += Path.DirectorySeparatorChar;
         using var ms  = new MemoryStream(zipBytes);
         using var zip = new ZipArchive(ms, ZipArchiveMode.Read);
 
@@ -153,7 +159,7 @@ public sealed class SecureExportService
             // The entry path is resolved to an absolute path and must stay under destDir plus a
             // separator. Names with ".." or rooted paths are rejected.
             var dest = Path.GetFullPath(Path.Combine(destDir, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
-            if (!dest.StartsWith(Path.GetFullPath(destDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!dest.StartsWith(destRoot, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Unsafe path in bundle: " + e.FullName);
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             // Existing files with the same name are overwritten.

@@ -344,7 +344,8 @@ public sealed class VaultService : IAsyncDisposable
             throw new InvalidOperationException("Current password is incorrect.");
         }
 
-        using (oldKey)
+        // Disposed when the method returns, after CreateWithNewPassword has used it.
+        using var ownedOldKey = oldKey;
         {
             var tokenWire = Convert.FromBase64String(cfg.VerificationToken);
             if (!oldKey.VerifyAgainstToken(tokenWire))
@@ -429,7 +430,18 @@ public sealed class VaultService : IAsyncDisposable
 
         // A null key from the auth service counts as a failed attempt, the same as a wrong
         // password.
-        var key = await _authService.UnlockAsync(salt, ct);
+        VaultKey? key;
+        try
+        {
+            key = await _authService.UnlockAsync(salt, cfg.EncryptedMek, ct);
+        }
+        catch (CryptographicException)
+        {
+            // MEK unwrap failed because the password is wrong.
+            RecordFailedAttempt();
+            await _audit.LogAsync(AuditEvent.UnlockFailed, "Incorrect password (MEK tag mismatch)");
+            return false;
+        }
         if (key is null)
         {
             RecordFailedAttempt();
@@ -764,9 +776,10 @@ public sealed class VaultService : IAsyncDisposable
         if (_failedUnlockAttempts >= 3)
         {
             // Back-off starts at the third failure. Attempt 3 gives 30 s, 4 gives 60 s, 5 gives
-            // 120 s and 9 gives 1920 s. From attempt 10 (3840 s) the 3600 s cap applies. Each
-            // further failure restarts the window from now.
-            var seconds = 30 * (int)Math.Pow(2, _failedUnlockAttempts - 3);
+            // 120 s and 9 gives 1920 s. From attempt 10 (3840 s) the 3600 s cap applies; the
+            // exponent stops at 7 so the product never overflows. Each further failure restarts
+            // the window from now.
+            var seconds = 30 * (int)Math.Pow(2, Math.Min(_failedUnlockAttempts - 3, 7));
             seconds = Math.Min(seconds, 3600);
             _unlockLockedOut = true;
             _lockoutUntil = DateTimeOffset.UtcNow.AddSeconds(seconds);

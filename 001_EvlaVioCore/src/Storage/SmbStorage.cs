@@ -850,7 +850,9 @@ public sealed class SmbStorage : INasStorage, IDisposable
                 "*",
                 FileInformationClass.FileDirectoryInformation);
 
-            if (status == NTStatus.STATUS_SUCCESS && queryResult is not null)
+            // SMB2 QueryDirectory ends a complete listing with STATUS_NO_MORE_FILES.
+            if ((status == NTStatus.STATUS_SUCCESS || status == NTStatus.STATUS_NO_MORE_FILES)
+                && queryResult is not null)
             {
                 // Cast to FileDirectoryInformation which has FileName + FileAttributes
                 foreach (var raw in queryResult.OfType<FileDirectoryInformation>())

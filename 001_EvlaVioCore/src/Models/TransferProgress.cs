@@ -1,0 +1,4 @@
+namespace EvlaVio.Core.Models;
+
+/// <summary>Progress of one file transfer.</summary>
+public sealed record TransferProgress(string FileName, long BytesTransferred, long BytesTotal);
