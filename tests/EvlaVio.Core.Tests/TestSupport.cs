@@ -20,7 +20,7 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(AppData);
+        Directory.CreateDirectory(Path.Combine(AppData, "VaultNX"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
     }
 }
