@@ -333,6 +333,8 @@ public sealed class SmbStorage : INasStorage, IDisposable
         CancellationToken ct = default, IProgress<long>? progress = null)
     {
         long offset    = 0;
+        // A retry resumes the source at the offset the server confirmed, not after the lost chunk.
+        long sourceStart = data.CanSeek ? data.Position : 0;
 
         // Retry only applies to stream I/O failures, not the OperationCanceledException of the token.
         int maxRetries = 5;
@@ -382,6 +384,7 @@ public sealed class SmbStorage : INasStorage, IDisposable
             // Phase 2: write chunks — wrapped in the retry loop so network errors trigger reconnect.
             try
             {
+                if (data.CanSeek) data.Position = sourceStart + offset;
                 int bytesRead;
                 // For an empty source stream, no chunk is written, but the file has already been
                 // created or truncated to zero length.
