@@ -30,22 +30,17 @@ public sealed class BulkTransferProgress
         ? TimeSpan.FromSeconds(Math.Max(0, TotalBytes - TransferredBytes) / BytesPerSecond)
         : null;
 
-    /// <summary>Raised from the transfer threads after each change.</summary>
-    public event EventHandler? Changed;
-
     internal void Begin(int totalFiles, long totalBytes)
     {
         TotalFiles = totalFiles;
         TotalBytes = totalBytes;
         _clock.Restart();
-        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     internal ActiveTransferItem StartItem(string fileName, long bytesTotal, string direction)
     {
         var item = new ActiveTransferItem(fileName, bytesTotal, direction);
         _active[item.Id] = item;
-        Changed?.Invoke(this, EventArgs.Empty);
         return item;
     }
 
@@ -53,20 +48,17 @@ public sealed class BulkTransferProgress
     {
         item.AddProgressDelta(delta);
         Interlocked.Add(ref _transferredBytes, delta);
-        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     internal void CompleteItem(ActiveTransferItem item)
     {
         _active.TryRemove(item.Id, out _);
         Interlocked.Increment(ref _completedFiles);
-        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>A failed or cancelled item leaves the active list without counting as done.</summary>
     internal void DropItem(ActiveTransferItem item)
     {
         _active.TryRemove(item.Id, out _);
-        Changed?.Invoke(this, EventArgs.Empty);
     }
 }

@@ -25,7 +25,7 @@ public sealed class VaultEntry
 
     [JsonIgnore] public string SizeFormatted => IsFile ? FormatSize(Size) : "";
 
-    public static string FormatSize(long bytes) => bytes switch
+    private static string FormatSize(long bytes) => bytes switch
     {
         < 1024L       => $"{bytes} B",
         < 1048576L    => $"{bytes / 1024.0:F1} KB",
