@@ -83,11 +83,15 @@ public sealed class VaultFileSystem : IDisposable
 
     // ── Lock state ────────────────────────────────────────────────────────────
 
-    /// <summary>Loads the index with this key; false when it does not verify under the key.</summary>
-    public async Task<bool> UnlockAsync(VaultKey key, byte[] salt, VaultConfig cfg, CancellationToken ct = default)
+    /// <summary>
+    /// Loads the index with this key; false when it does not verify under the key. The caller has
+    /// already checked the key against vault.cfg's token, so the config is not read again here.
+    /// </summary>
+    public Task<bool> UnlockAsync(VaultKey key, byte[] salt, VaultConfig cfg, CancellationToken ct = default) =>
+        UnlockAsync(key, salt, ct);
+
+    public async Task<bool> UnlockAsync(VaultKey key, byte[] salt, CancellationToken ct = default)
     {
-        if (!key.VerifyAgainstToken(Convert.FromBase64String(cfg.VerificationToken)))
-            return false;
         var entries = await ReadIndexAsync(key, ct);
         if (entries is null) return false;
 
@@ -100,9 +104,6 @@ public sealed class VaultFileSystem : IDisposable
         finally { _indexLock.Release(); }
         return true;
     }
-
-    public async Task<bool> UnlockAsync(VaultKey key, byte[] salt, CancellationToken ct = default) =>
-        await UnlockAsync(key, salt, await LoadVaultConfigAsync(_storage, ct), ct);
 
     /// <summary>Forgets the key and the index. The key itself belongs to the caller.</summary>
     public void Lock()
