@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using EvlaVio.Core.Services;
 using EvlaVio.Core.Storage;
 
 namespace EvlaVio.Core.Tests;
@@ -52,5 +53,12 @@ public class SmbStorageTests
         using var storage = TestNas.Storage(TestNas.NewRoot(), password: "not the password");
         var ex = await Assert.ThrowsAsync<NasConnectionException>(() => storage.ConnectAsync());
         Assert.Contains("authentication failed", ex.Message);
+
+        // A connection saved with no password is stored as an empty array, not a protected blob.
+        var vault = new VaultService();
+        await vault.InitializeAsync();
+        var config = TestNas.Config(TestNas.NewRoot());
+        config.EncryptedPassword = [];
+        await Assert.ThrowsAsync<NasConnectionException>(() => vault.ConnectAsync(config));
     }
 }

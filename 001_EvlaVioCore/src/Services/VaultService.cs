@@ -122,10 +122,11 @@ public sealed class VaultService : IAsyncDisposable
         if (_storage is not null)
             await DisconnectAsync(ct);
 
-        // Decrypt stored password
-        var plainBytes = System.Security.Cryptography.ProtectedData.Unprotect(
-            config.EncryptedPassword, null,
-            System.Security.Cryptography.DataProtectionScope.CurrentUser);
+        // Decrypt stored password; an empty array stands for an empty password.
+        var plainBytes = config.EncryptedPassword.Length == 0 ? [] :
+            System.Security.Cryptography.ProtectedData.Unprotect(
+                config.EncryptedPassword, null,
+                System.Security.Cryptography.DataProtectionScope.CurrentUser);
         var password = Encoding.UTF8.GetString(plainBytes);
         // The decrypted bytes are wiped once they have been decoded into a string.
         CryptographicOperations.ZeroMemory(plainBytes);

@@ -119,6 +119,9 @@ public sealed partial class LoginViewModel : BaseViewModel
             }
             else
             {
+                // Clearing the box forces a fresh entry instead of resubmitting the rejected
+                // password; it comes first, as its PasswordChanged wipes the error shown below.
+                PasswordBoxRef?.Clear();
                 ShowForgotHint = true;
                 // A failed attempt may itself start a lockout, so the state is read again after
                 // the unlock call.
@@ -126,9 +129,6 @@ public sealed partial class LoginViewModel : BaseViewModel
                     LockoutMessage = $"Too many failures. Wait {_vault.LockoutRemaining.TotalSeconds:F0}s before retrying.";
                 ErrorMessage = "Incorrect password.";
                 HasError = true;
-                // Clearing the box forces a fresh entry instead of resubmitting the rejected
-                // password.
-                PasswordBoxRef?.Clear();
             }
         }
         catch (InvalidOperationException ex) when (ex.Message.Contains("Too many"))

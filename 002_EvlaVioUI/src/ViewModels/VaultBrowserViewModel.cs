@@ -42,8 +42,11 @@ public sealed partial class VaultBrowserViewModel : BaseViewModel
         _vault.VaultUnlocked += (_, _) => OnUi(() =>
         {
             IsUnlocked = true;
+            RefreshLicenseBanner();
             Load("/");
         });
+        _vault.IncompleteSessionDetected += (_, count) => OnUi(() =>
+            StatusMessage = $"Removed {count} incomplete upload(s) left by an earlier session.");
         _vault.VaultLocked += (_, _) => OnUi(() =>
         {
             IsUnlocked = false;

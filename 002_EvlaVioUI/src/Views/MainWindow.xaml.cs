@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Interop;
 using EvlaVio.Core.Services;
 using EvlaVio.UI.ViewModels;
 
@@ -21,6 +22,8 @@ public partial class MainWindow : Window
         _vm = vm;
         _vault = vault;
         DataContext = vm;
+        // The tray's windows take this one as Owner, which WPF refuses while it has no handle.
+        new WindowInteropHelper(this).EnsureHandle();
     }
 
     protected override void OnClosing(CancelEventArgs e)

@@ -34,7 +34,8 @@ public partial class RecoveryLoginDialog : Window
 
     /// <summary>A malformed code, an unreadable or foreign file, or a wrong code.</summary>
     internal static bool IsRecoveryError(Exception ex) =>
-        ex is ArgumentException or IOException or UnauthorizedAccessException or CryptographicException;
+        ex is ArgumentException or IOException or InvalidDataException or UnauthorizedAccessException
+           or CryptographicException;
 
     internal static void BrowseRecoveryFile(System.Windows.Controls.TextBox target)
     {
