@@ -36,7 +36,8 @@ public sealed partial class VaultBrowserViewModel : BaseViewModel
         _license = license;
         IsUnlocked = vault.IsUnlocked;
 
-        // StatusChanged may come from any thread; the others are posted to the UI thread already.
+        // StatusChanged and ErrorOccurred are raised on the caller's thread, so every handler goes
+        // through OnUi.
         _vault.StatusChanged += (_, msg) => OnUi(() => StatusMessage = msg);
         _vault.ErrorOccurred += (_, msg) => OnUi(() => SetError(ErrorTranslator.Translate(new NasConnectionException(msg))));
         _vault.VaultUnlocked += (_, _) => OnUi(() =>
