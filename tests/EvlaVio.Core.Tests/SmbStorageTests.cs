@@ -9,7 +9,8 @@ public class SmbStorageTests
     [Fact]
     public async Task WritesReadsListsRenamesAndDeletesOnTheShare()
     {
-        using var storage = TestNas.Storage(TestNas.NewRoot());
+        var root = TestNas.NewRoot();
+        using var storage = TestNas.Storage(root);
         await storage.ConnectAsync();
 
         // Several chunks of the negotiated write size, and a stream write beside a byte write.
@@ -33,10 +34,19 @@ public class SmbStorageTests
         await storage.DeleteFileAsync("docs/renamed.bin");   // a missing file is not an error
         Assert.Equal(-1, await storage.GetFileSizeAsync("docs/renamed.bin"));
 
+        // A directory that still holds a directory is not removed, and that is reported.
+        await Assert.ThrowsAsync<IOException>(() => storage.DeleteDirectoryAsync("docs"));
+        Assert.True(await storage.DirectoryExistsAsync("docs/sub"));
         await storage.DeleteDirectoryAsync("docs/sub");
         Assert.False(await storage.DirectoryExistsAsync("docs/sub"));
         await storage.DeleteDirectoryAsync("docs");
         Assert.False(await storage.DirectoryExistsAsync("docs"));
+
+        // A nested root given with forward slashes lies below the outer root.
+        using var nested = TestNas.Storage(root + "/inner/");
+        await nested.ConnectAsync();
+        await nested.WriteFileBytesAsync("a.bin", [7]);
+        Assert.Equal(new byte[] { 7 }, await storage.ReadFileBytesAsync("inner/a.bin"));
     }
 
     [Fact]
@@ -53,6 +63,9 @@ public class SmbStorageTests
         using var storage = TestNas.Storage(TestNas.NewRoot(), password: "not the password");
         var ex = await Assert.ThrowsAsync<NasConnectionException>(() => storage.ConnectAsync());
         Assert.Contains("authentication failed", ex.Message);
+        // The failed login leaves no half-open session, so a retry tries the login again.
+        Assert.False(storage.IsConnected);
+        await Assert.ThrowsAsync<NasConnectionException>(() => storage.ConnectAsync());
 
         // A connection saved with no password is stored as an empty array, not a protected blob.
         var vault = new VaultService();

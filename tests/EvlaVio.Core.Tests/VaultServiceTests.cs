@@ -1,5 +1,8 @@
+using System.Text;
+using System.Text.Json.Nodes;
 using EvlaVio.Core.Crypto;
 using EvlaVio.Core.Services;
+using EvlaVio.Core.Storage;
 
 namespace EvlaVio.Core.Tests;
 
@@ -27,6 +30,26 @@ public class VaultServiceTests
         Assert.False(vault.IsUnlocked);
         Assert.True(await vault.UnlockWithPasswordAsync(TestNas.Pw(Password)));
         Assert.True(vault.IsUnlocked);
+    }
+
+    [Fact]
+    public async Task OldVaultWithoutWrappedMekGetsItOnlyFromTheRightPassword()
+    {
+        var root = TestNas.NewRoot();
+        var salt = KeyDerivation.GenerateSalt();
+        using (var storage = TestNas.Storage(root))
+        {
+            await storage.ConnectAsync();
+            using var legacy = new VaultKey(TestNas.Pw(Password), salt);   // MEK = master key
+            await new VaultFileSystem(storage).CreateVaultAsync(legacy, salt);
+            var cfg = JsonNode.Parse(await storage.ReadFileBytesAsync("vault.cfg"))!.AsObject();
+            cfg.Remove("encryptedMek");
+            await storage.WriteFileBytesAsync("vault.cfg", Encoding.UTF8.GetBytes(cfg.ToJsonString()));
+        }
+
+        await using var vault = await TestNas.ConnectAsync(root);
+        Assert.False(await vault.UnlockWithPasswordAsync(TestNas.Pw("wrong password")));
+        Assert.True(await vault.UnlockWithPasswordAsync(TestNas.Pw(Password)));
     }
 
     [Fact]

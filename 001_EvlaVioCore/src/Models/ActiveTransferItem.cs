@@ -69,6 +69,7 @@ public sealed class ActiveTransferItem : INotifyPropertyChanged
         // Interlocked.Add returns the updated sum, so the percent and status text come from the
         // same value this call produced, even when other threads add chunks at the same time.
         long total = Interlocked.Add(ref _bytesTransferred, delta);
+        OnPropertyChanged(nameof(BytesTransferred));
         // A zero or negative total gives 0% rather than a division by zero; for example 512 of
         // 2048 bytes gives 25.
         double pct = BytesTotal > 0 ? (total * 100.0 / BytesTotal) : 0.0;
@@ -84,6 +85,7 @@ public sealed class ActiveTransferItem : INotifyPropertyChanged
         // This overwrites any sum built up by AddProgressDelta; the bytes count is replaced, not
         // added to.
         Interlocked.Exchange(ref _bytesTransferred, totalBytes);
+        OnPropertyChanged(nameof(BytesTransferred));
         double pct = BytesTotal > 0 ? (totalBytes * 100.0 / BytesTotal) : 0.0;
         Percent = Math.Min(100.0, Math.Max(0.0, pct));
         StatusText = $"{FormatBytes(totalBytes)} / {FormatBytes(BytesTotal)} • {Percent:F0}%";

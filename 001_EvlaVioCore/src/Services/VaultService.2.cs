@@ -183,14 +183,6 @@ public sealed class VaultService : IAsyncDisposable
             return new VaultKey(passwordBytes, salt, cfg.EncryptedMek);
         }, ct);
 
-        // V3 lazy migration
-        if (string.IsNullOrEmpty(cfg.EncryptedMek))
-        {
-            cfg.EncryptedMek = key.GetEncryptedMekBase64();
-            var updatedCfgJson = JsonSerializer.Serialize(cfg, _jsonOpts);
-            await _storage.WriteFileBytesAsync("vault.cfg", Encoding.UTF8.GetBytes(updatedCfgJson), ct);
-        }
-
         // Verification against the stored token decides whether the password was right. A mismatch
         // counts as a failed attempt and returns false instead of throwing.
         byte[] storedToken = Convert.FromBase64String(cfg.VerificationToken);
@@ -200,6 +192,22 @@ public sealed class VaultService : IAsyncDisposable
             RecordFailedAttempt();
             await _audit.LogAsync(AuditEvent.UnlockFailed, "Token mismatch");
             return false;
+        }
+
+        // V3 lazy migration, only for a key that passed the token check
+        if (string.IsNullOrEmpty(cfg.EncryptedMek))
+        {
+            cfg.EncryptedMek = key.GetEncryptedMekBase64();
+            var updatedCfgJson = JsonSerializer.Serialize(cfg, _jsonOpts);
+            try
+            {
+                await _storage.WriteFileBytesAsync("vault.cfg", Encoding.UTF8.GetBytes(updatedCfgJson), ct);
+            }
+            catch
+            {
+                key.Dispose();
+                throw;
+            }
         }
 
         if (!await _vfs!.UnlockAsync(key, salt, cfg, ct))
@@ -542,7 +550,7 @@ public sealed class VaultService : IAsyncDisposable
         }
         catch
         {
-            key.Dispose();
+            if (!ReferenceEquals(_activeKey, key)) key.Dispose();
             throw;
         }
     }

@@ -224,18 +224,6 @@ public sealed class VaultService : IAsyncDisposable
             return false;
         }
 
-        // On vaults created by older builds, EncryptedMek may be null or empty.
-        // Wrap now and persist so future unlocks complete cleanly.
-        if (string.IsNullOrEmpty(cfg.EncryptedMek))
-        {
-            // This is the upgrade path for configs without a wrapped MEK. The MEK from the derived
-            // key is wrapped and vault.cfg is rewritten in place.
-            cfg.EncryptedMek = key.GetEncryptedMekBase64();
-            var updatedCfg = System.Text.Json.JsonSerializer.Serialize(cfg, _jsonOpts);
-            await _storage!.WriteFileBytesAsync("vault.cfg",
-                                System.Text.Encoding.UTF8.GetBytes(updatedCfg), ct);
-        }
-
         // Verify token matches KEK — guards against vault.cfg being replaced by another user.
         var tokenWire = Convert.FromBase64String(cfg.VerificationToken);
         if (!key.VerifyAgainstToken(tokenWire))
@@ -244,6 +232,26 @@ public sealed class VaultService : IAsyncDisposable
             RecordFailedAttempt();
             await _audit.LogAsync(AuditEvent.UnlockFailed, "Token mismatch");
             return false;
+        }
+
+        // On vaults created by older builds, EncryptedMek may be null or empty.
+        // Wrap now and persist so future unlocks complete cleanly.
+        if (string.IsNullOrEmpty(cfg.EncryptedMek))
+        {
+            // This is the upgrade path for configs without a wrapped MEK. Only a key that passed
+            // the token check has its MEK wrapped, and vault.cfg is rewritten in place.
+            cfg.EncryptedMek = key.GetEncryptedMekBase64();
+            var updatedCfg = System.Text.Json.JsonSerializer.Serialize(cfg, _jsonOpts);
+            try
+            {
+                await _storage!.WriteFileBytesAsync("vault.cfg",
+                                    System.Text.Encoding.UTF8.GetBytes(updatedCfg), ct);
+            }
+            catch
+            {
+                key.Dispose();
+                throw;
+            }
         }
 
         // Delegate to VaultFileSystem.UnlockAsync, passing the loaded config.
@@ -687,7 +695,7 @@ public sealed class VaultService : IAsyncDisposable
         }
         catch
         {
-            key.Dispose();
+            if (!ReferenceEquals(_activeKey, key)) key.Dispose();
             throw;
         }
     }

@@ -52,9 +52,9 @@ namespace EvlaVio.Core.Storage
         {
             _host      = host      ?? throw new ArgumentNullException(nameof(host));
             _shareName = shareName ?? throw new ArgumentNullException(nameof(shareName));
-            // Only trailing '/' characters are trimmed. A null root becomes "", which maps paths
-            // straight to the share root.
-            _vaultRoot = vaultRoot?.TrimEnd('/') ?? "";
+            // Trailing '/' characters are trimmed and inner ones become '\\'. A null root becomes
+            // "", which maps paths straight to the share root.
+            _vaultRoot = vaultRoot?.TrimEnd('/').Replace('/', '\\') ?? "";
             _username  = username  ?? throw new ArgumentNullException(nameof(username));
             _password  = password  ?? throw new ArgumentNullException(nameof(password));
             _domain    = domain;
@@ -104,6 +104,12 @@ namespace EvlaVio.Core.Storage
 
                 // Ensure vault root exists
                 await CreateDirectoryInternalAsync(VaultPath(""), ct);
+            }
+            catch
+            {
+                // A failed login or share connect leaves no half-open session for the early return.
+                try { _client?.Disconnect(); } catch { }
+                throw;
             }
             finally
             {
@@ -514,6 +520,7 @@ namespace EvlaVio.Core.Storage
             await _lock.WaitAsync(ct);
             try
             {
+                EnsureConnected();
                 await CreateDirectoryInternalAsync(VaultPath(remotePath), ct);
             }
             finally
@@ -573,9 +580,13 @@ namespace EvlaVio.Core.Storage
                     else if (fileStatus != NTStatus.STATUS_OBJECT_NAME_NOT_FOUND)
                         throw new IOException($"Could not delete remote file '{remotePath}/{entry}': {fileStatus}");
                 }
+                // The server may close a folder that is not empty without removing it, so one
+                // that still holds a folder is refused here.
+                if ((await ListEntriesInternalAsync(VaultPath(remotePath), dirsOnly: true)).Count > 0)
+                    throw new IOException($"Could not delete remote directory '{remotePath}': it holds directories.");
 
             // The directory is removed when its delete-on-close handle is closed. A failure status
-            // here is not reported to the caller.
+            // other than a missing directory is reported to the caller.
             var status = _fileStore!.CreateFile(
                 out object dirHandle, out _,
                 VaultPath(remotePath),
@@ -587,7 +598,9 @@ namespace EvlaVio.Core.Storage
                 null);
 
             if (status == NTStatus.STATUS_SUCCESS)
-                _fileStore.CloseFile(dirHandle);
+                status = _fileStore.CloseFile(dirHandle);
+            if (status != NTStatus.STATUS_SUCCESS && status != NTStatus.STATUS_OBJECT_NAME_NOT_FOUND)
+                throw new IOException($"Could not delete remote directory '{remotePath}': {status}");
             }
             finally
             {
@@ -674,7 +687,9 @@ namespace EvlaVio.Core.Storage
                 status = _fileStore.QueryDirectory(out var queryResults, dirHandle,
                     "*", FileInformationClass.FileDirectoryInformation);
 
-                if (status == NTStatus.STATUS_SUCCESS && queryResults != null)
+                // A complete listing ends with STATUS_NO_MORE_FILES.
+                if ((status == NTStatus.STATUS_SUCCESS || status == NTStatus.STATUS_NO_MORE_FILES)
+                    && queryResults != null)
                 {
                     foreach (FileDirectoryInformation fi in queryResults.OfType<FileDirectoryInformation>())
                     {

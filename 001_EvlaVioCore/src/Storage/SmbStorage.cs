@@ -77,8 +77,9 @@ public sealed class SmbStorage : INasStorage, IDisposable
     {
         _host       = host       ?? throw new ArgumentNullException(nameof(host));
         _shareName  = shareName  ?? throw new ArgumentNullException(nameof(shareName));
-        // A null root is treated as no root. Only trailing forward slashes are trimmed.
-        _vaultRoot  = vaultRoot?.TrimEnd('/') ?? "";
+        // A null root is treated as no root. Trailing forward slashes are trimmed and inner ones
+        // become the backslashes of SMB paths.
+        _vaultRoot  = vaultRoot?.TrimEnd('/').Replace('/', '\\') ?? "";
         _username   = username   ?? throw new ArgumentNullException(nameof(username));
         _password   = password    ?? throw new ArgumentNullException(nameof(password));
         _domain     = domain;
@@ -132,6 +133,12 @@ public sealed class SmbStorage : INasStorage, IDisposable
 
             // Ensure vault root directory exists
             await CreateDirectoryInternalAsync(VaultPath(""), ct);
+        }
+        catch
+        {
+            // A failed login or share connect leaves no half-open session for the early return.
+            try { _client?.Disconnect(); } catch { }
+            throw;
         }
         finally { _lock.Release(); }
     }
@@ -706,7 +713,7 @@ public sealed class SmbStorage : INasStorage, IDisposable
     public async Task CreateDirectoryAsync(string remotePath, CancellationToken ct = default)
     {
         await _lock.WaitAsync(ct);
-        try { await CreateDirectoryInternalAsync(VaultPath(remotePath), ct); }
+        try { EnsureConnected(); await CreateDirectoryInternalAsync(VaultPath(remotePath), ct); }
         finally { _lock.Release(); }
     }
 
@@ -747,10 +754,15 @@ public sealed class SmbStorage : INasStorage, IDisposable
         {
             EnsureConnected();
             // Only files are listed and deleted, and subdirectories are not descended into. A
-            // failure to open or remove the directory itself is not reported.
+            // directory that still holds one, or that cannot be opened or removed, throws; a
+            // missing one is not an error.
             var entries = await ListEntriesInternalAsync(VaultPath(remotePath), dirsOnly: false);
             foreach (var file in entries)
                 DeleteFileInternal($"{remotePath}/{file}");
+            // The server may close a directory that is not empty without removing it, so one that
+            // still holds a directory is refused here.
+            if ((await ListEntriesInternalAsync(VaultPath(remotePath), dirsOnly: true)).Count > 0)
+                throw new IOException($"Could not delete remote directory '{remotePath}': it holds directories.");
 
             NTStatus status = _fileStore!.CreateFile(
                 out var handle, out _,
@@ -761,7 +773,9 @@ public sealed class SmbStorage : INasStorage, IDisposable
                 securityContext: null);
 
             if (status == NTStatus.STATUS_SUCCESS)
-                _fileStore.CloseFile(handle);
+                status = _fileStore.CloseFile(handle);
+            if (status != NTStatus.STATUS_SUCCESS && status != NTStatus.STATUS_OBJECT_NAME_NOT_FOUND)
+                throw new IOException($"Could not delete remote directory '{remotePath}': {status}");
         }
         finally { _lock.Release(); }
     }
