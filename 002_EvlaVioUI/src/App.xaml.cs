@@ -228,17 +228,19 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// async void: after the first await, base.OnExit and mutex release run later, and the process
-    /// may end before they do.
+    /// Waits for the vault's disposal, so the tray, the mutex release and base.OnExit run after it
+    /// on this thread before the process ends.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         UnhookSystemEvents();
+        // The disposal's continuations run on the thread pool, since the dispatcher cannot serve
+        // them while this thread waits.
+        SynchronizationContext.SetSynchronizationContext(null);
         if (_vault is not null)
-            await _vault.DisposeAsync();
+            _vault.DisposeAsync().AsTask().GetAwaiter().GetResult();
         _trayIcon?.Dispose();
-        // ReleaseMutex must run on the thread that acquired the mutex; the await above may change
-        // that.
+        // ReleaseMutex must run on the thread that acquired the mutex, which this one is.
         if (_ownsMutex)
             _instanceMutex?.ReleaseMutex();
         _instanceMutex?.Dispose();

@@ -467,6 +467,7 @@ public sealed partial class VaultSetupViewModel : BaseViewModel
             await _vault.CreateVaultAsync(passwordBytes);
 
             SetupComplete = true;
+            ShowBack      = false;      // the vault exists, so Back must not lead to creating it again
             // Step 4 is reached only after the vault exists, because the round trip needs it.
             // SetupCompleted fires after the step has already moved.
             CurrentStep   = 4;          // advance to Step 4 — file round-trip test
