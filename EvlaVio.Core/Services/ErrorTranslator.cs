@@ -1,22 +1,12 @@
 using EvlaVio.Core.Storage;
 using System;
-using System.Buffers.Binary;
-using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace EvlaVio.Core.Services;
 
-// ==============================================================================
-// FEATURE 11 — FRIENDLY ERROR TRANSLATOR
 // Converts raw .NET exceptions into plain-language messages for end users.
 // Call: string msg = ErrorTranslator.Translate(ex, "unlock");
-// ==============================================================================
 public static class ErrorTranslator
 {
     /// <summary>
