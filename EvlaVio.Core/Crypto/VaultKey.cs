@@ -1,7 +1,7 @@
 namespace EvlaVio.Core.Crypto;
 
 /// <summary>
-/// Holds the in-memory vault key hierarchy — implements BRD Section 7.3.2 and 7.3.3.
+/// Holds the in-memory vault key hierarchy.
 ///
 /// KEY HIERARCHY:
 ///   password → Argon2id → master_key
@@ -10,7 +10,7 @@ namespace EvlaVio.Core.Crypto;
 ///   MEK → HKDF → manifest_key
 ///   VEK + fileId → HKDF → per-file key
 ///
-/// SECURITY RULES (BRD 7.3.3):
+/// SECURITY RULES:
 ///   - Never serialize, log, or persist any field of this class except the blob.
 ///   - Zero buffers immediately on Dispose.
 ///   - Password bytes are zeroed immediately after the master key has been derived.
@@ -37,7 +37,7 @@ public sealed class VaultKey : IDisposable
     {
         if (passwordBytes is null || passwordBytes.Length == 0)
             throw new ArgumentException("Password bytes must not be empty.");
-        if (argon2Salt is null || argon2Salt.Length != 32)
+        if (argon2Salt is null || argon2Salt.Length != KeyDerivation.SaltSize)
             throw new ArgumentException("Invalid Argon2 salt length.");
 
         _masterKey = KeyDerivation.DeriveMasterKey(passwordBytes, argon2Salt);
@@ -50,16 +50,16 @@ public sealed class VaultKey : IDisposable
         if (encryptedMek == "NEW")
         {
             // Create a brand-new random MEK
-            _mek = new byte[32];
+            _mek = new byte[KeyDerivation.KeySize];
             System.Security.Cryptography.RandomNumberGenerator.Fill(_mek);
         }
         else if (string.IsNullOrEmpty(encryptedMek))
         {
             // Legacy path: MEK = master_key, no encrypted blob
-            _mek = new byte[32];
+            _mek = new byte[KeyDerivation.KeySize];
             // Copied rather than aliased, so zeroing _mek and _masterKey in Dispose acts on two
             // separate buffers.
-            Array.Copy(_masterKey, _mek, 32);
+            Array.Copy(_masterKey, _mek, KeyDerivation.KeySize);
         }
         else
         {
@@ -83,7 +83,7 @@ public sealed class VaultKey : IDisposable
         _masterKey   = masterKey;
         // The MEK is copied so this instance can zero its own buffer without wiping the source
         // key's MEK, and the reverse.
-        _mek         = new byte[32]; Array.Copy(mek, _mek, 32);
+        _mek         = new byte[KeyDerivation.KeySize]; Array.Copy(mek, _mek, KeyDerivation.KeySize);
         _vek         = KeyDerivation.DeriveVaultEncryptionKey(_mek);
         _manifestKey = KeyDerivation.DeriveManifestKey(_mek);
         _lastActivity = DateTimeOffset.UtcNow;

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -70,7 +69,7 @@ public static class VaultPasswordRecovery
 
         // 2. Random 32-byte HKDF salt + 12-byte AEAD nonce
         var hkdfSalt = new byte[MaxPasswordLen];
-        var nonce    = new byte[12];
+        var nonce    = new byte[VaultCrypto.NonceSize];
         RandomNumberGenerator.Fill(hkdfSalt);
         RandomNumberGenerator.Fill(nonce);
 
@@ -89,9 +88,9 @@ public static class VaultPasswordRecovery
         Buffer.BlockCopy(passwordBytes, 0, plaintext, 0, passwordBytes.Length);
 
         byte[] ciphertext = new byte[MaxPasswordLen];
-        var    tag        = new byte[16];
+        var    tag        = new byte[VaultCrypto.TagSize];
 
-        using (var aes = new AesGcm(aesKey, tagSizeInBytes: 16))
+        using (var aes = new AesGcm(aesKey, tagSizeInBytes: VaultCrypto.TagSize))
         {
             aes.Encrypt(nonce, plaintext, ciphertext, tag);
         }
@@ -163,7 +162,7 @@ public static class VaultPasswordRecovery
         var plaintext = new byte[MaxPasswordLen];
         try
         {
-            using var aes = new AesGcm(aesKey, tagSizeInBytes: 16);
+            using var aes = new AesGcm(aesKey, tagSizeInBytes: VaultCrypto.TagSize);
             aes.Decrypt(nonce, ciphertext, tag, plaintext);
         }
         catch (AuthenticationTagMismatchException)
