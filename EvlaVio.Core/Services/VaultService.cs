@@ -124,9 +124,9 @@ public sealed class VaultService : IAsyncDisposable
 
         // Decrypt stored password; an empty array stands for an empty password.
         var plainBytes = config.EncryptedPassword.Length == 0 ? [] :
-            System.Security.Cryptography.ProtectedData.Unprotect(
+            ProtectedData.Unprotect(
                 config.EncryptedPassword, null,
-                System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                DataProtectionScope.CurrentUser);
         var password = Encoding.UTF8.GetString(plainBytes);
         // The decrypted bytes are wiped once they have been decoded into a string.
         CryptographicOperations.ZeroMemory(plainBytes);
@@ -241,11 +241,11 @@ public sealed class VaultService : IAsyncDisposable
             // This is the upgrade path for configs without a wrapped MEK. Only a key that passed
             // the token check has its MEK wrapped, and vault.cfg is rewritten in place.
             cfg.EncryptedMek = key.GetEncryptedMekBase64();
-            var updatedCfg = System.Text.Json.JsonSerializer.Serialize(cfg, _jsonOpts);
+            var updatedCfg = JsonSerializer.Serialize(cfg, _jsonOpts);
             try
             {
                 await _storage!.WriteFileBytesAsync("vault.cfg",
-                                    System.Text.Encoding.UTF8.GetBytes(updatedCfg), ct);
+                                    Encoding.UTF8.GetBytes(updatedCfg), ct);
             }
             catch
             {
@@ -378,12 +378,12 @@ public sealed class VaultService : IAsyncDisposable
             cfg.EncryptedMek       = newKey.GetEncryptedMekBase64();
             cfg.VerificationToken  = Convert.ToBase64String(newKey.GetVerificationToken());
 
-            var newCfgJson = System.Text.Json.JsonSerializer.Serialize(cfg, _jsonOpts);
+            var newCfgJson = JsonSerializer.Serialize(cfg, _jsonOpts);
             const string tempCfg = "vault.cfg.tmp";
             // The new config is written to a temp file first, so a failed write leaves vault.cfg
             // as it was.
             await _storage!.WriteFileBytesAsync(tempCfg,
-                System.Text.Encoding.UTF8.GetBytes(newCfgJson), ct);
+                Encoding.UTF8.GetBytes(newCfgJson), ct);
 
             // Best-effort backup of the original vault.cfg, then rename the new one over it.
             try
@@ -402,8 +402,8 @@ public sealed class VaultService : IAsyncDisposable
                 "Master password changed successfully.");
 
             // Disable Windows Hello since the stored secret was tied to the old password.
-            if (EvlaVio.Core.Auth.WindowsHelloSetupService.IsSetup)
-                EvlaVio.Core.Auth.WindowsHelloSetupService.Disable();
+            if (WindowsHelloSetupService.IsSetup)
+                WindowsHelloSetupService.Disable();
 
             // Lock the vault so user re-unlocks with the new password.
             if (_activeKey is not null)
