@@ -192,7 +192,7 @@ public sealed class SmbStorage : INasStorage, IDisposable
             FileOptions.Asynchronous | FileOptions.DeleteOnClose);
 
         long offset  = 0;
-        int  maxIter = 5;
+        int  maxRetries = 5;
         int  attempt = 0;
 
         while (true)
@@ -273,8 +273,8 @@ public sealed class SmbStorage : INasStorage, IDisposable
                         offset += data.Length;
                         progress?.Report(data.Length);
 
-                        // Resetting after every good chunk means maxIter limits consecutive
-                        // failures without progress. With maxIter 5, the sixth failure in a row is
+                        // Resetting after every good chunk means maxRetries limits consecutive
+                        // failures without progress. With maxRetries 5, the sixth failure in a row is
                         // rethrown, and each retry first waits 5 s.
                         attempt = 0; // reset per-chunk retry counter on success
 
@@ -292,7 +292,7 @@ public sealed class SmbStorage : INasStorage, IDisposable
                                              and not FileNotFoundException)
                 {
                     attempt++;
-                    if (attempt > maxIter)
+                    if (attempt > maxRetries)
                     {
                         fs.Dispose();
                         throw;
@@ -910,9 +910,9 @@ public sealed class SmbStorage : INasStorage, IDisposable
             {
                 // This is the size of one allocation unit: 512 bytes per sector × 8 sectors =
                 // 4,096. With 1,000,000 units that gives 4,096,000,000 bytes.
-                long bytesPerSector = fsi.BytesPerSector * fsi.SectorsPerAllocationUnit;
-                long total  = fsi.TotalAllocationUnits * bytesPerSector;
-                long free   = fsi.AvailableAllocationUnits * bytesPerSector;
+                long bytesPerAllocationUnit = fsi.BytesPerSector * fsi.SectorsPerAllocationUnit;
+                long total  = fsi.TotalAllocationUnits * bytesPerAllocationUnit;
+                long free   = fsi.AvailableAllocationUnits * bytesPerAllocationUnit;
                 return (free, total);
             }
             // (-1, -1) means the share did not report its size.
