@@ -98,19 +98,19 @@ public static class ErrorTranslator
         // FileNotFoundException derives from IOException, so it must be tested first.
         if (ex is IOException ioex)
         {
-            var msg2 = ioex.Message;
-            if (msg2.Contains("SMB write") || msg2.Contains("open remote file for writing"))
+            var ioMsg = ioex.Message;
+            if (ioMsg.Contains("SMB write") || ioMsg.Contains("open remote file for writing"))
                 return "Write to NAS failed. Check that the NAS share has write permissions for this user, and that there is sufficient disk space.";
-            if (msg2.Contains("SMB read"))
+            if (ioMsg.Contains("SMB read"))
                 return "Read from NAS failed. The NAS may have gone offline mid-transfer. Try again.";
             // Order matters: a message mentioning both delete and disk space is reported as a
             // delete failure.
-            if (msg2.Contains("delete") || msg2.Contains("Delete"))
+            if (ioMsg.Contains("delete") || ioMsg.Contains("Delete"))
                 return "Could not delete the file from NAS. Check that the share allows deletes for this user account.";
-            if (msg2.Contains("disk") || msg2.Contains("space") || msg2.Contains("full"))
+            if (ioMsg.Contains("disk") || ioMsg.Contains("space") || ioMsg.Contains("full"))
                 return "The NAS storage is full. Free up space on the NAS and try again.";
             // Example with context "exporting": "Storage error while exporting: <message>".
-            return $"Storage error{(string.IsNullOrEmpty(context) ? "" : $" while {context}")}: {msg2}";
+            return $"Storage error{(string.IsNullOrEmpty(context) ? "" : $" while {context}")}: {ioMsg}";
         }
 
         if (ex is UnauthorizedAccessException)
@@ -119,26 +119,26 @@ public static class ErrorTranslator
         // -- License / connection state --
         if (ex is InvalidOperationException iox)
         {
-            var im = iox.Message;
+            var opMsg = iox.Message;
             // License-state messages are assumed to be user-facing already and are returned
             // unchanged.
-            if (im.Contains("license") || im.Contains("License") || im.Contains("expired") || im.Contains("revoked"))
-                return im;
+            if (opMsg.Contains("license") || opMsg.Contains("License") || opMsg.Contains("expired") || opMsg.Contains("revoked"))
+                return opMsg;
             // Any message containing "NAS" matches here, before the locked-vault check.
-            if (im.Contains("Not connected") || im.Contains("NAS"))
+            if (opMsg.Contains("Not connected") || opMsg.Contains("NAS"))
                 return "Not connected to NAS. Open the app and unlock the vault first, or check Settings -> NAS Connection.";
-            if (im.Contains("locked") || im.Contains("Locked") || im.Contains("Authenticate"))
+            if (opMsg.Contains("locked") || opMsg.Contains("Locked") || opMsg.Contains("Authenticate"))
                 return "The vault is locked. Please unlock it before performing this action.";
-            return im;
+            return opMsg;
         }
 
         // -- Corrupted config --
         if (ex is VaultConfigCorruptException)
             return "The vault configuration file appears corrupt. If you have a backup (.avr recovery key), use it to restore access.";
 
-        if (ex is InvalidDataException ide1)
+        if (ex is InvalidDataException ide)
         {
-            if (ide1.Message.Contains("vault.cfg"))
+            if (ide.Message.Contains("vault.cfg"))
                 return "Could not read the vault configuration from the NAS. Check your NAS connection and try again. If the problem persists, run Vault -> Integrity Check.";
             return "The vault data is unreadable. Run Vault -> Integrity Check for details.";
         }
