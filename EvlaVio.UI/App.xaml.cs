@@ -165,9 +165,8 @@ public partial class App : Application
             new VaultSetupWizard(GetService<VaultSetupViewModel>()).ShowDialog();
             // Re-read after the wizard: if it was cancelled without adding a connection, the app
             // stays in first-run mode and skips connecting.
-            bool stillFirstRun = _vault!.Settings.Connections == null
-                              || _vault.Settings.Connections.Count == 0;
-            isFirstRun = stillFirstRun;
+            isFirstRun = _vault!.Settings.Connections == null
+                      || _vault.Settings.Connections.Count == 0;
         }
         else
         {
@@ -204,15 +203,13 @@ public partial class App : Application
 
             try
             {
-                {
-                    // Only the first saved connection is used at startup and on reconnect.
-                    await _vault!.ConnectAsync(_vault!.Settings.Connections[0]);
-                }
+                // Only the first saved connection is used at startup and on reconnect.
+                await _vault!.ConnectAsync(_vault!.Settings.Connections[0]);
 
                 if (!_vault!.IsUnlocked)
                 {
-                    var vm1 = GetService<LoginViewModel>();
-                    var login = new LoginWindow(vm1) { Owner = _mainWin };
+                    var loginVm = GetService<LoginViewModel>();
+                    var login = new LoginWindow(loginVm) { Owner = _mainWin };
                     // Hides the login window from whatever thread raises VaultUnlocked by going
                     // through the Dispatcher.
                     _vault!.VaultUnlocked += (_, _) => Dispatcher.Invoke(login.Hide);
@@ -223,7 +220,7 @@ public partial class App : Application
             {
                 MessageBox.Show($"Could not connect to NAS:\n{ex.Message}",
                     "Connection Error", MessageBoxButton.OK, MessageBoxImage.Warning);
-        }
+            }
         }
     }
 
@@ -354,14 +351,14 @@ public partial class App : Application
 
         col.AddSingleton<VaultService>();
         // Factory because LicenseService needs a file path, server URL and audit callback that the
-        // container cannot supply. The path points at the settings file, not a directory.
+        // container cannot supply.
         col.AddSingleton<LicenseService>(sp =>
         {
-            var settingsDir = Path.Combine(
+            var settingsPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "VaultNX", "settings.json");
             var vault = sp.GetRequiredService<VaultService>();
-            return new LicenseService(settingsDir, LicenseServerUrl,
+            return new LicenseService(settingsPath, LicenseServerUrl,
                 auditLog: (ev, detail) => vault.AuditLog(ev, detail));
         });
 

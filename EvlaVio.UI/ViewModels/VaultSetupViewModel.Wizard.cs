@@ -277,7 +277,7 @@ public sealed partial class VaultSetupViewModel : BaseViewModel
         int days            = info.DaysUntilExpiry;
         // A warning shows only for 0–29 days left. A negative count gives no warning. For example,
         // 1 day reads "1 day" and 5 days reads "5 days".
-        LicenseExpiringSoon = days >= 0 && days < 30;
+        LicenseExpiringSoon = days >= 0 && days < LicenseService.ExpiringSoonDays;
         LicenseExpiryWarning = LicenseExpiringSoon
             ? $"⚠  Expires in {days} day{(days == 1 ? "" : "s")} — please renew before then."
             : "";
